@@ -144,8 +144,8 @@ namespace FBTrafficMonitorLib
         protected long m_lFritzDownstreamMaxBitRate;
         protected long m_lFritzUpstreamMaxBitRate;
         /// <summary>
-        /// Values stored by the limit setters: lkbs * 1024 for positive input, otherwise a copy of
-        /// the router rate at the time of the call. AddPoint grows the maximum only while this is 0
+        /// Values stored by the limit setters: lkbs * 1024 for positive input, otherwise -1 or 0 as
+        /// given. AddPoint grows the maximum only while this is 0
         /// and clamps samples while it is -1; CallbackGetCommonLinkPropertiesAsync prefers it over
         /// the router rate when it is positive.
         /// </summary>
@@ -936,8 +936,9 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
                     // start skips "<", the name and ">". For
                     // "<NewByteSendRate>1234</NewByteSendRate>" found at index 100, start = 100 +
                     // 15 + 2 = 117, and the next "<" at 121 gives a length of 4, so the text is
-                    // "1234".
+                    // "1234". A missing tag leaves start at strFind.Length + 1 and fails the sample.
                     Int32 start = r.IndexOf("<" + strFind + ">") + strFind.Length + 2;
+                    if (start == strFind.Length + 1) throw new FormatException(strFind);
                     Int32 end = r.IndexOf("<", start) - start;
                     String strResponse = r.Substring(start,end);
                     // The first argument of GetStringValue only picks the overload by its type:
@@ -1333,12 +1334,12 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
             
             if (lkbs == -1)
             {
-                m_lUserUpstreamMaxBitRate = m_lFritzUpstreamMaxBitRate;
+                m_lUserUpstreamMaxBitRate = lkbs;
                 m_lMaxUpValues = m_lFritzUpstreamMaxBitRate;
             }
             if (lkbs == 0)
             {
-                m_lUserUpstreamMaxBitRate = m_lFritzUpstreamMaxBitRate;
+                m_lUserUpstreamMaxBitRate = lkbs;
                 m_lMaxUpValues = m_lFritzUpstreamMaxBitRate;
             }
             if (lkbs > 0)
@@ -1371,12 +1372,12 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
             
             if (lkbs == -1)
             {
-                m_lUserDownstreamMaxBitRate = m_lFritzDownstreamMaxBitRate;
+                m_lUserDownstreamMaxBitRate = lkbs;
                 m_lMaxDownValues = m_lFritzDownstreamMaxBitRate;
             }
             if (lkbs == 0)
             {
-                m_lUserDownstreamMaxBitRate = m_lFritzDownstreamMaxBitRate;
+                m_lUserDownstreamMaxBitRate = lkbs;
                 m_lMaxDownValues = m_lFritzDownstreamMaxBitRate;
             }
             if (lkbs > 0)
