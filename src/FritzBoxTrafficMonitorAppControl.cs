@@ -90,7 +90,7 @@ namespace FBTrafficMonitorLib
         /// Copies count bytes from the marshalled long array to dest; AddPoint passes m_ishFileSize
         /// so the whole nine-element array is written in one call.
         /// </summary>
-        [DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(IntPtr dest, [MarshalAs(UnmanagedType.LPArray)] long[] source, uint count);
 
         #endregion
@@ -710,36 +710,42 @@ namespace FBTrafficMonitorLib
                         yCenter - g.MeasureString(strInfoText, m_fTitelFont).Height / 2);
                     transform2.Reset();
                     transform2.Dispose();
+                    BlankImg.Dispose();
+                    BlankImg2.Dispose();
+                    UpBrush.Dispose();
+                    DownBrush.Dispose();
+                    titleBrush.Dispose();
                     return;
                 }
 
                 // One point every 5 pixels: a realWidth of 140 gives 140 / 5 + 1 = 29 points, read
-                // from the start of each list.
+                // from the end of each list so the newest sample is drawn last.
                 Point[] pDown = new Point[(realWidth / 5) + 1];
                 Point[] pUp = new Point[(realWidth / 5) + 1];
+                Int32 first = DownValues.Count - pDown.Length;
 
                 System.Drawing.Drawing2D.GraphicsPath pathUp = new System.Drawing.Drawing2D.GraphicsPath();
                 System.Drawing.Drawing2D.GraphicsPath pathDown = new System.Drawing.Drawing2D.GraphicsPath();
                 // Each path starts with a vertical edge at the left, from its baseline to the
                 // first sample. It then follows the points and closes down the right edge and back
                 // along the baseline.
-                pathUp.AddLine(x_Offset, yCenter, x_Offset, (int)(yCenter - (realTopHeight * ((double)DownValues[0] / (double)maxUp))));
-                pathDown.AddLine(x_Offset, yBottom, x_Offset, (int)(yBottom - (realBottomHeight * ((double)UpValues[0] / (double)maxDown))));
+                pathUp.AddLine(x_Offset, yCenter, x_Offset, (int)(yCenter - (realTopHeight * ((double)DownValues[first] / (double)maxUp))));
+                pathDown.AddLine(x_Offset, yBottom, x_Offset, (int)(yBottom - (realBottomHeight * ((double)UpValues[first] / (double)maxDown))));
                 for (int i = 0; i * 5 <= realWidth; i++)
                 {
                     // Height scales linearly to the maximum: with realBottomHeight 55, a sample of
                     // half maxDown lands at 163 - 27.5, truncated to 135. A zero sample is lifted
                     // one pixel so a line stays visible, while -1 is pinned to the baseline so
                     // empty slots draw nothing.
-                    pUp[i].X = i * 5 + x_Offset; pUp[i].Y = (int)(yBottom - (realBottomHeight * ((double)UpValues[i] / (double)maxDown)));
+                    pUp[i].X = i * 5 + x_Offset; pUp[i].Y = (int)(yBottom - (realBottomHeight * ((double)UpValues[first + i] / (double)maxDown)));
                     if (pUp[i].Y == yBottom)
                         pUp[i].Y = yBottom - 1;
-                    if ((int)UpValues[i] == -1) pUp[i].Y = yBottom;
+                    if ((int)UpValues[first + i] == -1) pUp[i].Y = yBottom;
 
-                    pDown[i].X = i * 5 + x_Offset; pDown[i].Y = (int)(yCenter - (realTopHeight * ((double)DownValues[i] / (double)maxUp)));
+                    pDown[i].X = i * 5 + x_Offset; pDown[i].Y = (int)(yCenter - (realTopHeight * ((double)DownValues[first + i] / (double)maxUp)));
                     if (pDown[i].Y == yCenter)
                         pDown[i].Y = yCenter - 1;
-                    if ((int)DownValues[i] == -1) pDown[i].Y = yCenter;
+                    if ((int)DownValues[first + i] == -1) pDown[i].Y = yCenter;
                 }
                 pathUp.AddLines(pDown);
                 pathUp.AddLine(realWidth + x_Offset, pDown[pDown.GetUpperBound(0)].Y, realWidth + x_Offset, yCenter);
