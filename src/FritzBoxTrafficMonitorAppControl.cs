@@ -1023,6 +1023,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
             FritzDSLCommonLinkProperties Infos = new FritzDSLCommonLinkProperties();
             try { 
                 String ControlUrl = GetWANCommonInterfaceConfigControlURL(strFritzBox);
+                m_strWANCommonInterfaceConfigControlURL = ControlUrl;
 
                 WebClient client = new WebClient();
                 client.Encoding = System.Text.Encoding.UTF8;
@@ -1040,7 +1041,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
 </s:Envelope>";
                 byte[] data = System.Text.Encoding.UTF8.GetBytes(strBody);
                 System.Windows.Forms.Application.DoEvents();
-                byte[] responseArray = client.UploadData("http://" + strFritzBox + ":49000" + m_strWANCommonInterfaceConfigControlURL, "POST", data);
+                byte[] responseArray = client.UploadData("http://" + strFritzBox + ":49000" + ControlUrl, "POST", data);
                 client.Dispose();
                 r = System.Text.Encoding.UTF8.GetString(responseArray);
 
@@ -1086,11 +1087,13 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
         /// <summary>
         /// EndInvoke returns the parsed reply. Success sets status On, adds the rates and refreshes
         /// the totals and tooltip. Null sets Error and adds a -1 pair, so the graph keeps scrolling
-        /// with an empty slot.
+        /// with an empty slot. A reply that arrives after Stop is dropped.
         /// </summary>
         private void CallbackGetFritzDSLAddonInfosAsync(IAsyncResult result)
         {
             FritzDSLAddonInfos info = ((GetFritzDSLAddonInfosDlg)result.AsyncState).EndInvoke(result);
+            if (m_eStatus == Status.Off)
+                return;
 
             if (info != null)
             {
@@ -1456,11 +1459,13 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
         /// Runs on a thread-pool thread after Start's request. The layer-1 rates are divided by 8
         /// to match the byte-rate samples, so 40,000,000 becomes 5,000,000. A positive user limit
         /// takes precedence. Success enables the poll timer and sets On; failure keeps the timer
-        /// off and shows the error state.
+        /// off and shows the error state. A reply that arrives after Stop is dropped.
         /// </summary>
         private void CallbackGetCommonLinkPropertiesAsync(IAsyncResult result)
         {
             FritzDSLCommonLinkProperties info = ((GetCommonLinkPropertiesDlg)result.AsyncState).EndInvoke(result);
+            if (m_eStatus == Status.Off)
+                return;
 
             if (info != null)
             {
@@ -1527,7 +1532,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
             this.Invalidate();
         }
         /// <summary>
-        /// Does nothing while status is On. Otherwise it maps shared memory if enabled, shows
+        /// Does nothing while status is On. Otherwise it maps shared memory if enabled and not yet mapped, shows
         /// Checking with cleared history, resolves the control URL with a blocking HTTP request on
         /// the calling thread, and fetches the link properties asynchronously; that callback then
         /// enables polling.
@@ -1542,7 +1547,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
 
             if (m_eStatus != Status.On)
             {
-                if (m_bDeskBandDataEnabeld)
+                if (m_bDeskBandDataEnabeld && m_pshBuffer == IntPtr.Zero)
                 {
                     try
                     {
