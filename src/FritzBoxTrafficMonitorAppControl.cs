@@ -224,7 +224,7 @@ namespace FBTrafficMonitorLib
         /// <summary>
         /// Read only by Start, so a change takes effect at the next Start.
         /// </summary>
-        private Boolean m_bDeskBandDataEnabeld = true;
+        private Boolean m_bDeskBandDataEnabled = true;
         /// <summary>
         /// System.Timers.Timer raises Elapsed on a thread-pool thread, not the UI thread, which is
         /// why AddPoint and SetToolTip check InvokeRequired.
@@ -835,7 +835,7 @@ namespace FBTrafficMonitorLib
             this.Invalidate();
         }
         #endregion
-        #region backgound
+        #region background
         /// <summary>
         /// Reads the router's UPnP device description on port 49000 and returns the controlURL of
         /// the first service whose XML contains WANCommonInterfaceConfig:1. A failed download
@@ -1547,7 +1547,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
 
             if (m_eStatus != Status.On)
             {
-                if (m_bDeskBandDataEnabeld && m_pshBuffer == IntPtr.Zero)
+                if (m_bDeskBandDataEnabled && m_pshBuffer == IntPtr.Zero)
                 {
                     try
                     {
@@ -1610,8 +1610,8 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
         /// </summary>
         public void SetDeskbandDataEnabeld(Boolean newStatus)
         {            
-               if(newStatus != m_bDeskBandDataEnabeld)
-                    m_bDeskBandDataEnabeld = newStatus;
+               if(newStatus != m_bDeskBandDataEnabled)
+                    m_bDeskBandDataEnabled = newStatus;
         }
 
         /// <summary>
