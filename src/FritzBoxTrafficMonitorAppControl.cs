@@ -492,8 +492,8 @@ namespace FBTrafficMonitorLib
             {
                 base.OnPaint(e);
                 Graphics g = e.Graphics;
-                List<long> DownValues;
                 List<long> UpValues;
+                List<long> DownValues;
                 long maxUp;
                 long maxDown;
                 String strUpText, strDownText;
@@ -505,13 +505,12 @@ namespace FBTrafficMonitorLib
                 Boolean bUseDefaultImageUp = false;
                 Boolean bUseDefaultImageDown = false;
 
-                // In this method the Up-prefixed locals (UpColor, strUpText, ImgUp, maxUp) and the
-                // DownValues list describe the upper half. The Down-prefixed locals and the
-                // UpValues list describe the lower half. This branch puts downloads on top.
+                // In this method the Up-prefixed locals describe the upper half and the
+                // Down-prefixed ones the lower half. This branch puts downloads on top.
                 if (m_bUpperIsBottom)
                 {
-                    DownValues = m_alDownValues;
-                    UpValues = m_alUpValues;
+                    UpValues = m_alDownValues;
+                    DownValues = m_alUpValues;
                     strUpText = "Down:";
                     strDownText = "Up:";
                     UpColor = m_cDownColor;
@@ -555,8 +554,8 @@ namespace FBTrafficMonitorLib
                 else
                 {
                     // Default layout: uploads on top, downloads below.
-                    DownValues = m_alUpValues;
-                    UpValues = m_alDownValues;
+                    UpValues = m_alUpValues;
+                    DownValues = m_alDownValues;
                     strUpText = "Up:";
                     strDownText = "Down:";
                     UpColor = m_cUpColor;
@@ -653,8 +652,8 @@ namespace FBTrafficMonitorLib
                 
                 // The labels show the last element of each list, the sample AddPoint appended most
                 // recently.
-                String strUp = GetTrafficString(DownValues[DownValues.Count - 1], m_bShowAsBits);
-                String strDown = GetTrafficString(UpValues[DownValues.Count - 1], m_bShowAsBits);
+                String strUp = GetTrafficString(UpValues[UpValues.Count - 1], m_bShowAsBits);
+                String strDown = GetTrafficString(DownValues[UpValues.Count - 1], m_bShowAsBits);
 
                 // Each half of realWidth holds one column with arrow, label and value centred in
                 // it. The left column belongs to the upper curve, and the right column, shifted by
@@ -720,39 +719,39 @@ namespace FBTrafficMonitorLib
 
                 // One point every 5 pixels: a realWidth of 140 gives 140 / 5 + 1 = 29 points, read
                 // from the end of each list so the newest sample is drawn last.
-                Point[] pDown = new Point[(realWidth / 5) + 1];
                 Point[] pUp = new Point[(realWidth / 5) + 1];
-                Int32 first = DownValues.Count - pDown.Length;
+                Point[] pDown = new Point[(realWidth / 5) + 1];
+                Int32 first = UpValues.Count - pUp.Length;
 
                 System.Drawing.Drawing2D.GraphicsPath pathUp = new System.Drawing.Drawing2D.GraphicsPath();
                 System.Drawing.Drawing2D.GraphicsPath pathDown = new System.Drawing.Drawing2D.GraphicsPath();
                 // Each path starts with a vertical edge at the left, from its baseline to the
                 // first sample. It then follows the points and closes down the right edge and back
                 // along the baseline.
-                pathUp.AddLine(x_Offset, yCenter, x_Offset, (int)(yCenter - (realTopHeight * ((double)DownValues[first] / (double)maxUp))));
-                pathDown.AddLine(x_Offset, yBottom, x_Offset, (int)(yBottom - (realBottomHeight * ((double)UpValues[first] / (double)maxDown))));
+                pathUp.AddLine(x_Offset, yCenter, x_Offset, (int)(yCenter - (realTopHeight * ((double)UpValues[first] / (double)maxUp))));
+                pathDown.AddLine(x_Offset, yBottom, x_Offset, (int)(yBottom - (realBottomHeight * ((double)DownValues[first] / (double)maxDown))));
                 for (int i = 0; i * 5 <= realWidth; i++)
                 {
                     // Height scales linearly to the maximum: with realBottomHeight 55, a sample of
                     // half maxDown lands at 163 - 27.5, truncated to 135. A zero sample is lifted
                     // one pixel so a line stays visible, while -1 is pinned to the baseline so
                     // empty slots draw nothing.
-                    pUp[i].X = i * 5 + x_Offset; pUp[i].Y = (int)(yBottom - (realBottomHeight * ((double)UpValues[first + i] / (double)maxDown)));
-                    if (pUp[i].Y == yBottom)
-                        pUp[i].Y = yBottom - 1;
-                    if ((int)UpValues[first + i] == -1) pUp[i].Y = yBottom;
+                    pDown[i].X = i * 5 + x_Offset; pDown[i].Y = (int)(yBottom - (realBottomHeight * ((double)DownValues[first + i] / (double)maxDown)));
+                    if (pDown[i].Y == yBottom)
+                        pDown[i].Y = yBottom - 1;
+                    if ((int)DownValues[first + i] == -1) pDown[i].Y = yBottom;
 
-                    pDown[i].X = i * 5 + x_Offset; pDown[i].Y = (int)(yCenter - (realTopHeight * ((double)DownValues[first + i] / (double)maxUp)));
-                    if (pDown[i].Y == yCenter)
-                        pDown[i].Y = yCenter - 1;
-                    if ((int)DownValues[first + i] == -1) pDown[i].Y = yCenter;
+                    pUp[i].X = i * 5 + x_Offset; pUp[i].Y = (int)(yCenter - (realTopHeight * ((double)UpValues[first + i] / (double)maxUp)));
+                    if (pUp[i].Y == yCenter)
+                        pUp[i].Y = yCenter - 1;
+                    if ((int)UpValues[first + i] == -1) pUp[i].Y = yCenter;
                 }
-                pathUp.AddLines(pDown);
-                pathUp.AddLine(realWidth + x_Offset, pDown[pDown.GetUpperBound(0)].Y, realWidth + x_Offset, yCenter);
+                pathUp.AddLines(pUp);
+                pathUp.AddLine(realWidth + x_Offset, pUp[pUp.GetUpperBound(0)].Y, realWidth + x_Offset, yCenter);
                 pathUp.AddLine(realWidth + x_Offset, yCenter, x_Offset, yCenter);
 
-                pathDown.AddLines(pUp);
-                pathDown.AddLine(realWidth + x_Offset, pUp[pUp.GetUpperBound(0)].Y, realWidth + x_Offset, yBottom);
+                pathDown.AddLines(pDown);
+                pathDown.AddLine(realWidth + x_Offset, pDown[pDown.GetUpperBound(0)].Y, realWidth + x_Offset, yBottom);
                 pathDown.AddLine(realWidth + x_Offset, yBottom, x_Offset, yBottom);
 
                 // Each fill is clipped to its own half, so a value above the maximum cannot spill
@@ -776,8 +775,8 @@ namespace FBTrafficMonitorLib
                 // Disposes the blank bitmaps, brushes, paths and clip region created during this
                 // paint.
                 g = null;
-                DownValues = null;
                 UpValues = null;
+                DownValues = null;
                 strUpText = null;
                 strDownText = null;
                 strDown = null;
@@ -794,8 +793,8 @@ namespace FBTrafficMonitorLib
                 DownBrush = null;
                 titleBrush.Dispose();
                 titleBrush = null;
-                pDown = null;
                 pUp = null;
+                pDown = null;
                 pathUp.Dispose();
                 pathUp = null;
                 pathDown.Dispose();
