@@ -391,7 +391,7 @@ namespace FBTrafficMonitorLib
             // Publishes the latest state only while a view is mapped. Slots are [0] UTC ticks, [1]
             // down, [2] up, [3] max down, [4] max up, [5] down colour, [6] up colour, [7] 0 for
             // bits else 1, [8] 0 when upper-is-bottom else 1.
-            if (m_pshBuffer != (IntPtr)0)
+            if (m_pshBuffer != IntPtr.Zero)
             {
                 m_ishSendData[0] = DateTime.UtcNow.Ticks;
                 m_ishSendData[1] = newDownValue;
@@ -400,8 +400,8 @@ namespace FBTrafficMonitorLib
                 m_ishSendData[4] = m_lMaxUpValues;
                 // Colours are packed as 0xRRGGBB: the default down colour (78, 154, 230) gives 78
                 // * 65536 + 154 * 256 + 230 = 5151462.
-                m_ishSendData[5] = (((int)(byte)m_cDownColor.R) << 16) + ((int)(byte)m_cDownColor.G << 8) + ((int)(byte)m_cDownColor.B);
-                m_ishSendData[6] = (((int)(byte)m_cUpColor.R) << 16) + ((int)(byte)m_cUpColor.G << 8) + ((int)(byte)m_cUpColor.B);
+                m_ishSendData[5] = (m_cDownColor.R << 16) + (m_cDownColor.G << 8) + m_cDownColor.B;
+                m_ishSendData[6] = (m_cUpColor.R << 16) + (m_cUpColor.G << 8) + m_cUpColor.B;
                 m_ishSendData[7] = m_bShowAsBits ? 0 : 1;
                 m_ishSendData[8] = m_bUpperIsBottom ? 0 : 1;
 
@@ -515,8 +515,6 @@ namespace FBTrafficMonitorLib
                     strDownText = "Up:";
                     UpColor = m_cDownColor;
                     DownColor = m_cUpColor;
-                    ImgUp = BlankImg2;
-                    ImgDown = BlankImg;
 
                     // A user bitmap wins. Otherwise the bundled arrow is used only while the
                     // colour still equals its default, so a recoloured series gets an arrow drawn
@@ -595,8 +593,6 @@ namespace FBTrafficMonitorLib
                 Brush DownBrush = new SolidBrush(DownColor);
                 Brush titleBrush = new SolidBrush(m_cTitleColor);
 
-                Int32 x_Offset = 0;
-                Int32 y_Offset = 0;
                 const Int32 yTitleOffset = 45;
                 const Int32 yPicOffset = 20;
 
@@ -605,8 +601,8 @@ namespace FBTrafficMonitorLib
                 // top 45 pixels hold the title and labels.
                 Int32 realWidth = (((this.Width / 10) * 10) - 10);
                 Int32 realHeight = ((((this.Height - yTitleOffset) / (10 + 1))) * 10);
-                x_Offset = ((this.Width - realWidth) / 2) - 1;
-                y_Offset = (((this.Height - yTitleOffset) - realHeight) / 2);
+                Int32 x_Offset = ((this.Width - realWidth) / 2) - 1;
+                Int32 y_Offset = (((this.Height - yTitleOffset) - realHeight) / 2);
 
                 // Continuing the example: yTop = 53, yCenter = 108 and yBottom = 163, so each half
                 // is 55 pixels high. The upper curve rises from yCenter and the lower one from
@@ -616,18 +612,16 @@ namespace FBTrafficMonitorLib
                 Int32 yTop = yOffset;
                 Int32 realTopHeight = yCenter - yTop;
                 Int32 yBottom = realHeight + yOffset;
-                Int32 yMiddle = yCenter;
-                Int32 realBottomHeight = yBottom - yMiddle;
+                Int32 realBottomHeight = yBottom - yCenter;
 
                 // Paints the background explicitly because painting is fully owner-drawn
                 // (UserPaint with AllPaintingInWmPaint).
                 g.FillRectangle(new SolidBrush(m_cBackColor), 0, 0, this.Width, this.Height);
 
-                String strTitle = m_strTitle;
                 // Centres the title plus a 20-pixel gap for the 16x16 modem icon, which is drawn
                 // just left of the text and vertically centred on it.
-                g.DrawString(strTitle, m_fTitelFont, titleBrush, ((this.Width - g.MeasureString(strTitle, m_fTitelFont).Width+ yPicOffset) / 2), 1);
-                g.DrawImage(ImgModem, (this.Width - g.MeasureString(strTitle, m_fTitelFont).Width + yPicOffset) / 2 - yPicOffset, (g.MeasureString(strTitle, m_fTitelFont).Height / 2) + 1 - 8, 16, 16);
+                g.DrawString(m_strTitle, m_fTitelFont, titleBrush, ((this.Width - g.MeasureString(m_strTitle, m_fTitelFont).Width+ yPicOffset) / 2), 1);
+                g.DrawImage(ImgModem, (this.Width - g.MeasureString(m_strTitle, m_fTitelFont).Width + yPicOffset) / 2 - yPicOffset, (g.MeasureString(m_strTitle, m_fTitelFont).Height / 2) + 1 - 8, 16, 16);
                 // When no bitmap applies, the arrow outline is filled in the series colour into a
                 // blank 16x16 bitmap. Rotate180FlipX flips it top to bottom, so the download arrow
                 // points down in either layout.
@@ -699,16 +693,16 @@ namespace FBTrafficMonitorLib
                 if (m_eStatus != Status.On)
                 {
 
-                    Matrix transform2 = new Matrix();
-                    transform2.RotateAt((float)(Math.Atan(((double)(yBottom - yTop) / (double)(realWidth))) * (180.0 / Math.PI)), new Point(realWidth / 2, yCenter));
-                    g.Transform = transform2;
+                    Matrix transform = new Matrix();
+                    transform.RotateAt((float)(Math.Atan(((double)(yBottom - yTop) / (double)(realWidth))) * (180.0 / Math.PI)), new Point(realWidth / 2, yCenter));
+                    g.Transform = transform;
 
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                     g.DrawString(strInfoText, m_fTitelFont, new SolidBrush(Color.Red),
                         (realWidth - g.MeasureString(strInfoText, m_fTitelFont).Width) / 2 + x_Offset,
                         yCenter - g.MeasureString(strInfoText, m_fTitelFont).Height / 2);
-                    transform2.Reset();
-                    transform2.Dispose();
+                    transform.Reset();
+                    transform.Dispose();
                     BlankImg.Dispose();
                     BlankImg2.Dispose();
                     UpBrush.Dispose();
@@ -739,12 +733,12 @@ namespace FBTrafficMonitorLib
                     pDown[i].X = i * 5 + x_Offset; pDown[i].Y = (int)(yBottom - (realBottomHeight * ((double)DownValues[first + i] / (double)maxDown)));
                     if (pDown[i].Y == yBottom)
                         pDown[i].Y = yBottom - 1;
-                    if ((int)DownValues[first + i] == -1) pDown[i].Y = yBottom;
+                    if (DownValues[first + i] == -1) pDown[i].Y = yBottom;
 
                     pUp[i].X = i * 5 + x_Offset; pUp[i].Y = (int)(yCenter - (realTopHeight * ((double)UpValues[first + i] / (double)maxUp)));
                     if (pUp[i].Y == yCenter)
                         pUp[i].Y = yCenter - 1;
-                    if ((int)UpValues[first + i] == -1) pUp[i].Y = yCenter;
+                    if (UpValues[first + i] == -1) pUp[i].Y = yCenter;
                 }
                 pathUp.AddLines(pUp);
                 pathUp.AddLine(realWidth + x_Offset, pUp[pUp.GetUpperBound(0)].Y, realWidth + x_Offset, yCenter);
@@ -764,7 +758,7 @@ namespace FBTrafficMonitorLib
                 g.Clip = oldClip;
 
                 oldClip = g.Clip;
-                g.Clip = new Region(new Rectangle(x_Offset, yMiddle, realWidth + x_Offset, realBottomHeight));
+                g.Clip = new Region(new Rectangle(x_Offset, yCenter, realWidth + x_Offset, realBottomHeight));
                 g.FillPath(DownBrush, pathDown);
                 g.Clip = oldClip;
 
@@ -774,37 +768,17 @@ namespace FBTrafficMonitorLib
                 g.DrawRectangle(new Pen(m_cBorderColor, 1), x_Offset, yTop, realWidth, realHeight);
                 // Disposes the blank bitmaps, brushes, paths and clip region created during this
                 // paint.
-                g = null;
-                UpValues = null;
-                DownValues = null;
-                strUpText = null;
-                strDownText = null;
-                strDown = null;
-                strUp = null;
-                ImgUp = null;
-                ImgDown = null;
                 BlankImg.Dispose();
-                BlankImg = null;
                 BlankImg2.Dispose();
-                BlankImg2 = null;
                 UpBrush.Dispose();
-                UpBrush = null;
                 DownBrush.Dispose();
-                DownBrush = null;
                 titleBrush.Dispose();
-                titleBrush = null;
-                pUp = null;
-                pDown = null;
                 pathUp.Dispose();
-                pathUp = null;
                 pathDown.Dispose();
-                pathDown = null;
                 oldClip.Dispose();
-                oldClip = null;
-                strTitle = null;
                 GC.Collect();
             }
-            catch (Exception ex)
+            catch
             {
             }
 
@@ -823,7 +797,7 @@ namespace FBTrafficMonitorLib
             m_iMaxPoints = (((this.Width / 10) * 10) / 5) + 1;
             while (m_iMaxPoints < m_alDownValues.Count)
             {
-                m_alDownValues.RemoveAt(0); ;
+                m_alDownValues.RemoveAt(0);
                 m_alUpValues.RemoveAt(0);
             }
             while (m_iMaxPoints > m_alDownValues.Count)
@@ -852,14 +826,12 @@ namespace FBTrafficMonitorLib
             {
                 r = client.DownloadString("http://" + strFritzBox + ":49000/igddesc.xml");
             }
-            catch (Exception ex)
+            catch
             {
                 client.Dispose();
-                client = null;
                 return null;
             }
             client.Dispose();
-            client = null;
 
             XmlDocument xmlDoc = new XmlDocument(); //* create an xml document object.
             // A null XmlResolver stops LoadXml from fetching external DTDs or entities named in
@@ -874,7 +846,7 @@ namespace FBTrafficMonitorLib
                 // Matching on InnerXml finds the service type string in any child element; the
                 // element name is lower-cased before comparison, so controlURL matches in any
                 // letter case.
-                if (entry.InnerXml.Contains("WANCommonInterfaceConfig:1") == true)
+                if (entry.InnerXml.Contains("WANCommonInterfaceConfig:1"))
                 {
                     foreach (XmlNode item in entry.ChildNodes)
                         if (item.Name.ToLower() == "controlurl")
@@ -1515,7 +1487,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
                 m_eStatus = Status.Off;
             // Zeroing the pointer after unmapping stops AddPoint from writing to the released view
             // and keeps a later Stop from unmapping it again.
-            if (m_pshBuffer != (IntPtr)0)
+            if (m_pshBuffer != IntPtr.Zero)
             {
                 try
                 {
@@ -1587,7 +1559,7 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
             UpdateTimer.Dispose();
             toolTip.Dispose();
 
-            if (m_pshBuffer != (IntPtr)0)
+            if (m_pshBuffer != IntPtr.Zero)
             {
                 try
                 {
