@@ -172,8 +172,8 @@ namespace FBTrafficMonitorLib
         protected Color m_cBorderColor = Color.FromArgb(94, 97, 108);
         protected Color m_cTitleColor = Color.LightGray;
         protected String m_strTitle = "Fritz!Box Traffic";
-        protected Font m_fTitelFont = new Font("Segoe UI", 11, FontStyle.Bold, GraphicsUnit.Pixel);
-        protected Font m_fUpDwonFont = new Font("Segoe UI", 9, FontStyle.Regular, GraphicsUnit.Pixel);
+        protected Font m_fTitleFont = new Font("Segoe UI", 11, FontStyle.Bold, GraphicsUnit.Pixel);
+        protected Font m_fUpDownFont = new Font("Segoe UI", 9, FontStyle.Regular, GraphicsUnit.Pixel);
         /// <summary>
         /// When true rates are formatted in Mbit/s or Gbit/s; published to shared memory slot 7 as
         /// 0 when true and 1 when false.
@@ -594,7 +594,7 @@ namespace FBTrafficMonitorLib
                 Brush titleBrush = new SolidBrush(m_cTitleColor);
 
                 const Int32 yTitleOffset = 45;
-                const Int32 yPicOffset = 20;
+                const Int32 xPicOffset = 20;
 
                 // Layout for the default 156x172 size: realWidth = 150 - 10 = 140, realHeight =
                 // (127 / 11) * 10 = 110, x_Offset = 16 / 2 - 1 = 7 and y_Offset = 17 / 2 = 8. The
@@ -620,8 +620,8 @@ namespace FBTrafficMonitorLib
 
                 // Centres the title plus a 20-pixel gap for the 16x16 modem icon, which is drawn
                 // just left of the text and vertically centred on it.
-                g.DrawString(m_strTitle, m_fTitelFont, titleBrush, ((this.Width - g.MeasureString(m_strTitle, m_fTitelFont).Width+ yPicOffset) / 2), 1);
-                g.DrawImage(ImgModem, (this.Width - g.MeasureString(m_strTitle, m_fTitelFont).Width + yPicOffset) / 2 - yPicOffset, (g.MeasureString(m_strTitle, m_fTitelFont).Height / 2) + 1 - 8, 16, 16);
+                g.DrawString(m_strTitle, m_fTitleFont, titleBrush, ((this.Width - g.MeasureString(m_strTitle, m_fTitleFont).Width+ xPicOffset) / 2), 1);
+                g.DrawImage(ImgModem, (this.Width - g.MeasureString(m_strTitle, m_fTitleFont).Width + xPicOffset) / 2 - xPicOffset, (g.MeasureString(m_strTitle, m_fTitleFont).Height / 2) + 1 - 8, 16, 16);
                 // When no bitmap applies, the arrow outline is filled in the series colour into a
                 // blank 16x16 bitmap. Rotate180FlipX flips it top to bottom, so the download arrow
                 // points down in either layout.
@@ -652,13 +652,13 @@ namespace FBTrafficMonitorLib
                 // Each half of realWidth holds one column with arrow, label and value centred in
                 // it. The left column belongs to the upper curve, and the right column, shifted by
                 // realWidth / 2, belongs to the lower one.
-                g.DrawImage(ImgUp, ((realWidth / 2) - g.MeasureString(strUpText, m_fUpDwonFont).Width - 16) / 2+x_Offset, g.MeasureString(strUpText, m_fUpDwonFont).Height / 2 - 8 + 18, 16, 16);
-                g.DrawString(strUpText, m_fUpDwonFont, UpBrush, (((realWidth / 2) - g.MeasureString(strUpText, m_fUpDwonFont).Width + 16) / 2)+x_Offset, 19);
-                g.DrawString(strUp, m_fUpDwonFont, UpBrush, (((realWidth / 2) - g.MeasureString(strUp, m_fUpDwonFont).Width)) / 2 +x_Offset, g.MeasureString(strUpText, m_fUpDwonFont).Height + +19);
+                g.DrawImage(ImgUp, ((realWidth / 2) - g.MeasureString(strUpText, m_fUpDownFont).Width - 16) / 2+x_Offset, g.MeasureString(strUpText, m_fUpDownFont).Height / 2 - 8 + 18, 16, 16);
+                g.DrawString(strUpText, m_fUpDownFont, UpBrush, (((realWidth / 2) - g.MeasureString(strUpText, m_fUpDownFont).Width + 16) / 2)+x_Offset, 19);
+                g.DrawString(strUp, m_fUpDownFont, UpBrush, (((realWidth / 2) - g.MeasureString(strUp, m_fUpDownFont).Width)) / 2 +x_Offset, g.MeasureString(strUpText, m_fUpDownFont).Height + +19);
 
-                g.DrawImage(ImgDown, ((realWidth / 2) - g.MeasureString(strDownText, m_fUpDwonFont).Width - 16) / 2 + (realWidth / 2)+x_Offset, g.MeasureString(strUpText, m_fUpDwonFont).Height / 2 - 8 + 18, 16, 16);
-                g.DrawString(strDownText, m_fUpDwonFont, DownBrush, (((realWidth / 2) - g.MeasureString(strDownText, m_fUpDwonFont).Width + 16) / 2) + (realWidth / 2) +x_Offset, 19);
-                g.DrawString(strDown, m_fUpDwonFont, DownBrush, (((realWidth / 2) - g.MeasureString(strDown, m_fUpDwonFont).Width)) / 2 + (realWidth / 2) +x_Offset, g.MeasureString(strUpText, m_fUpDwonFont).Height + +19);
+                g.DrawImage(ImgDown, ((realWidth / 2) - g.MeasureString(strDownText, m_fUpDownFont).Width - 16) / 2 + (realWidth / 2)+x_Offset, g.MeasureString(strUpText, m_fUpDownFont).Height / 2 - 8 + 18, 16, 16);
+                g.DrawString(strDownText, m_fUpDownFont, DownBrush, (((realWidth / 2) - g.MeasureString(strDownText, m_fUpDownFont).Width + 16) / 2) + (realWidth / 2) +x_Offset, 19);
+                g.DrawString(strDown, m_fUpDownFont, DownBrush, (((realWidth / 2) - g.MeasureString(strDown, m_fUpDownFont).Width)) / 2 + (realWidth / 2) +x_Offset, g.MeasureString(strUpText, m_fUpDownFont).Height + +19);
 
 
                 // Horizontal grid lines run every realHeight / 10 pixels (11 in the example);
@@ -698,9 +698,9 @@ namespace FBTrafficMonitorLib
                     g.Transform = transform;
 
                     g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-                    g.DrawString(strInfoText, m_fTitelFont, new SolidBrush(Color.Red),
-                        (realWidth - g.MeasureString(strInfoText, m_fTitelFont).Width) / 2 + x_Offset,
-                        yCenter - g.MeasureString(strInfoText, m_fTitelFont).Height / 2);
+                    g.DrawString(strInfoText, m_fTitleFont, new SolidBrush(Color.Red),
+                        (realWidth - g.MeasureString(strInfoText, m_fTitleFont).Width) / 2 + x_Offset,
+                        yCenter - g.MeasureString(strInfoText, m_fTitleFont).Height / 2);
                     transform.Reset();
                     transform.Dispose();
                     BlankImg.Dispose();
@@ -1402,9 +1402,9 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
                 return;
             }
             
-                if(fFont != m_fTitelFont)
+                if(fFont != m_fTitleFont)
                 { 
-                    m_fTitelFont = fFont;
+                    m_fTitleFont = fFont;
                     this.Invalidate();
                 }
             
@@ -1419,9 +1419,9 @@ s:encodingStyle=""http://schemas.xmlsoap.org/soap/encoding/"">
                 this.Invoke(new FritzBoxTrafficMonitorAppControl.SetFontDlg(SetUpDownFont), new object[] { fFont });
                 return;
             }
-                if (fFont != m_fUpDwonFont)
+                if (fFont != m_fUpDownFont)
                 {
-                    m_fUpDwonFont = fFont;
+                    m_fUpDownFont = fFont;
                     this.Invalidate();
                 }
             
