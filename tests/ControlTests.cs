@@ -176,14 +176,16 @@ public class ControlTests : ControlTest
     public void ShowAsBitsSwitchesTheUnits()
     {
         FritzBoxTrafficMonitorAppControl c = Started();
-        Bitmap bytes = Shot(c);
+        Bitmap bytes = Shot(c), bits = new Bitmap(c.Width, c.Height);
         c.SetShowAsBits(true);
+        // Drawn again before any message is pumped, so the same samples are shown in bits.
+        c.DrawToBitmap(bits, new Rectangle(0, 0, c.Width, c.Height));
         Samples(c, 1);
         Assert.Contains("DSL Upload: max. ", ToolTipText(c));
         Assert.Contains(" Mbit/s", ToolTipText(c));
         Assert.Contains("Total Upload: ", ToolTipText(c));
         Assert.DoesNotContain("kB/s", ToolTipText(c));
-        Assert.NotEqual(Count(bytes, Up, Labels), Count(Shot(c), Up, Labels));
+        Assert.Contains(Enumerable.Range(0, Labels.Width * Labels.Height), i => bytes.GetPixel(Labels.X + i % Labels.Width, Labels.Y + i / Labels.Width) != bits.GetPixel(Labels.X + i % Labels.Width, Labels.Y + i / Labels.Width));
     }
 
     [Fact]
