@@ -185,7 +185,7 @@ public class ControlTests : ControlTest
         Assert.Contains(" Mbit/s", ToolTipText(c));
         Assert.Contains("Total Upload: ", ToolTipText(c));
         Assert.DoesNotContain("kB/s", ToolTipText(c));
-        Assert.Contains(Enumerable.Range(0, Labels.Width * Labels.Height), i => bytes.GetPixel(Labels.X + i % Labels.Width, Labels.Y + i / Labels.Width) != bits.GetPixel(Labels.X + i % Labels.Width, Labels.Y + i / Labels.Width));
+        Assert.True(Enumerable.Range(Labels.Left, Labels.Width).Any(x => Enumerable.Range(Labels.Top, Labels.Height).Any(y => bytes.GetPixel(x, y) != bits.GetPixel(x, y))));
     }
 
     [Fact]
